@@ -343,6 +343,7 @@ namespace STXMLEditor
                 if (xmlDoc.HasChildNodes)
                 {
                     treeEnt.BeginUpdate();
+                    treeEnt.SelectedNode = null;  //Mono selects the next node of the old tree while clearing
                     treeEnt.Nodes.Clear();
 
                     foreach (XmlNode nod in xmlDoc.DocumentElement.ChildNodes)
