@@ -42,6 +42,7 @@ namespace STXMLEditor
         //Edit info
         private bool bEditing = false;
         private int xMouse, yMouse;
+        private MouseButtons nButtonDown;
         private ListViewItem liEdited;
 
         public event DataUpdatedEventHandler DataUpdated;
@@ -705,6 +706,8 @@ namespace STXMLEditor
         {
             //Track ListItem edited prior to txtEdit taking focus
             ListViewItem liTemp = listAtt.SelectedItems[0];
+            if (nButtonDown == MouseButtons.Right)
+                return;  //Mono activates on a right-click too: that one opens the AIM explorer
             if (!bEditing)
             {
                 //Aim instance - references another instance
@@ -756,6 +759,7 @@ namespace STXMLEditor
         {
             xMouse = e.X;  //Needed to estimate edit cursor position on list selection
             yMouse = e.Y;
+            nButtonDown = e.Button;
         }
         #endregion
 
