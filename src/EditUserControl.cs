@@ -916,6 +916,8 @@ namespace STXMLEditor
                 nodAimInstance = GetInstance(strATokens[1]);
                 if (nViewMode != STXMLViewMode.Arm)
                     PopulateInstance();
+                else
+                    treeEnt.SelectedNode = null;  //Arm view is rebuilt by selecting its tree node again
 
                 foreach (TreeNode treeTemp in treeEnt.Nodes)
                     SelectTreeNode(strATokens[2], treeTemp);
