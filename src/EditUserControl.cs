@@ -1032,7 +1032,7 @@ namespace STXMLEditor
                         nodNewInstance.Attributes.SetNamedItem(atrRef);
 
                         //Swap nodes
-                        if (nViewMode == STXMLViewMode.Arm)
+                        if (nodInstance == nodAimInstance)
                         {   //<arm-entity>
                             //  <instance ref="62"></instance>
                             nodInstance.ParentNode.ReplaceChild(nodNewInstance, nodInstance);
