@@ -255,7 +255,7 @@ namespace STXMLEditor
             strCurrentAddress = strURL;
             OnDataUpdated(new DataUpdatedEventArgs(strCurrentAddress));
             nsmgrSTEP = new XmlNamespaceManager(xmlDoc.NameTable);
-            nsmgrSTEP.AddNamespace("x", xmlDoc.FirstChild.NamespaceURI);
+            nsmgrSTEP.AddNamespace("x", xmlDoc.DocumentElement.NamespaceURI);
             BuildTree();
         }
 
@@ -1004,7 +1004,7 @@ namespace STXMLEditor
                         }
 
                         XmlNode nodNewInstance = xmlDoc.CreateNode(XmlNodeType.Element, strATokens[1],
-                                                     xmlDoc.FirstChild.NamespaceURI);
+                                                     xmlDoc.DocumentElement.NamespaceURI);
                         XmlAttribute atrRef;
 
                         if (strATokens[0] == strCurrentAddress)

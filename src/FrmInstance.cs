@@ -122,7 +122,7 @@ namespace STXMLEditor
                 XmlDocument xmlDoc = new XmlDocument();
                 xmlDoc.Load(strAddress);
                 XmlNamespaceManager nsmgrSTEP = new XmlNamespaceManager(xmlDoc.NameTable);
-                nsmgrSTEP.AddNamespace("x", xmlDoc.FirstChild.NamespaceURI);
+                nsmgrSTEP.AddNamespace("x", xmlDoc.DocumentElement.NamespaceURI);
 
                 ListViewItem liNew;
                 foreach (XmlNode nodInstance in xmlDoc.SelectNodes("//x:aim-instances/*[@id]", nsmgrSTEP))
