@@ -969,7 +969,7 @@ namespace STXMLEditor
                 //Open the AIM explorer to help
                 if (e.Button == MouseButtons.Right)
                 {
-                    FrmInstance FrmG = new FrmInstance();
+                    FrmInstance frmExplorer = new FrmInstance();
 
                     ListViewItem liTemp = listAtt.SelectedItems[0];
                     string strLink = liTemp.SubItems[1].Text;
@@ -980,15 +980,15 @@ namespace STXMLEditor
                         string strTarget = strLink.Substring(0, nIndexOfPath);
                         if (GetFilePath(strTarget).Length == 0)
                             strTarget = GetFilePath(strCurrentAddress) + strTarget;
-                        FrmG.Address = strTarget;
+                        frmExplorer.Address = strTarget;
                     }
                     else
                     {
-                        FrmG.Address = strCurrentAddress;
+                        frmExplorer.Address = strCurrentAddress;
                     }
-                    if (FrmG.ShowDialog(this) == DialogResult.OK)
+                    if (frmExplorer.ShowDialog(this) == DialogResult.OK)
                     {
-                        string[] strATokens = FrmG.Reference.Split('#');
+                        string[] strATokens = frmExplorer.Reference.Split('#');
                         string strInstanceID = strATokens[2];
 
                         //Replace old instance with new instance
