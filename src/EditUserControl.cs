@@ -866,7 +866,7 @@ namespace STXMLEditor
                 e.Handled = true;
                 SaveItemChanges(true);
             }
-            else if (e.KeyChar == (char)27)
+            else if (e.KeyChar == (char)Keys.Escape)
             {   //Escape
                 e.Handled = true;
                 SaveItemChanges(false);
