@@ -843,7 +843,7 @@ namespace STXMLEditor
                 {
                     //Check for any underscore changes
                     liEdited.SubItems[1].Text = txtEdit.Text;
-                    XmlElement nodTemp = (XmlElement)nodAimInstance.SelectSingleNode(
+                    XmlNode nodTemp = nodAimInstance.SelectSingleNode(
                             "x:" + Space2Underscore(liEdited.Text), nsmgrSTEP);
                     nodTemp.InnerText = (txtEdit.Text);
                 }
