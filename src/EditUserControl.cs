@@ -773,7 +773,7 @@ namespace STXMLEditor
             {
                 string strCurrentAddressB = strCurrentAddress;
                 XmlNode nodAimInstanceB = nodAimInstance;
-                string strRefB = treeEnt.SelectedNode.Tag.ToString();
+                string strTagB = treeEnt.SelectedNode.Tag.ToString();
 
                 if (strRef.IndexOf('#') == -1)  //Must be current file ref
                 {
@@ -816,7 +816,7 @@ namespace STXMLEditor
                     }
                 }
                 btnBack.Enabled = true;	//Have to be able to go back
-                alHistory.Add(strCurrentAddressB + "|" + nodAimInstanceB.Attributes[0].Value + "|" + strRefB);
+                alHistory.Add(strCurrentAddressB + "|" + nodAimInstanceB.Attributes[0].Value + "|" + strTagB);
                 if (nodAimInstance == null)
                 {
                     ReportMessage("Instance not found.", MsgSev.Error);
